@@ -8,9 +8,10 @@ namespace RepoClientTools.Game
     /// renderer's own forceRenderingOff flag. Hide and Restore are counted, so the built-in and
     /// scriptable pipeline callbacks can both fire without state being saved twice.
     /// </summary>
-    public sealed class HudScanlineFilter : MonoBehaviour
+    public class HudScanlineFilter : MonoBehaviour
     {
         private Camera camera;
+        private Renderer[] scanlineRenderers;
         private Renderer[] renderers;
         private bool[] previous;
         private int nesting;
@@ -18,7 +19,7 @@ namespace RepoClientTools.Game
         public void Configure(Camera target, Transform scanlines)
         {
             camera = target;
-            renderers = scanlines.GetComponentsInChildren<Renderer>(true);
+            renderers = scanlineRenderers = scanlines ? scanlines.GetComponentsInChildren<Renderer>(true) : new Renderer[0];
             previous = new bool[renderers.Length];
         }
 
@@ -57,12 +58,20 @@ namespace RepoClientTools.Game
                 Restore();
         }
 
+        /// <summary>
+        /// The renderers one render hides, chosen by the outermost Hide. A subclass can add its own.
+        /// </summary>
+        protected virtual Renderer[] Collect(Renderer[] scanlines) => scanlines;
+
         private void Hide()
         {
             // Only the outermost Hide saves flags. A nested call would otherwise record the
             // already forced value.
             if (renderers == null || nesting++ != 0)
                 return;
+            renderers = Collect(scanlineRenderers);
+            if (previous.Length < renderers.Length)
+                previous = new bool[renderers.Length];
             for (int i = 0; i < renderers.Length; i++)
             {
                 if (!renderers[i]) continue;
