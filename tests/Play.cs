@@ -22,7 +22,7 @@ public abstract class Play : IDisposable
     }
 
     /// <summary>Runs the commands as typed; returns what the last one printed.</summary>
-    protected string Run(params string[] commands) => commands.Select(Host.Run).Last();
+    protected string Run(params string[] commands) => commands.Select(Host.Run).ToArray().Last();
 
     /// <summary>Quits and starts the game again with the same config.</summary>
     protected void Restart()
