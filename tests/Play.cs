@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Example;
 using Xunit;
 
@@ -14,6 +15,9 @@ public abstract class Play : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("clienttools").FullName;
     internal Host Host { get; private set; }
+
+    // The test runner keeps pool threads busy on this 2-core machine; the bundled voice works on the pool.
+    static Play() => ThreadPool.SetMinThreads(16, 16);
 
     protected Play()
     {

@@ -65,7 +65,7 @@ public class MapToolController : MonoBehaviour
 
     private void Update()
     {
-        if (InputManager.instance && SemiFunc.InputDown(InputKey.ToggleMap)) Show(!Active);
+        if (InputManager.instance && InputManager.instance.KeyDown(InputKey.ToggleMap)) Show(!Active);
     }
 
     public void Show(bool active)
