@@ -28,7 +28,8 @@ public class MetaManager : MonoBehaviour
 {
     public static MetaManager instance;
     public List<CosmeticAsset> cosmeticAssets = new();
-    public List<Color> colors = new() { Color.white, Color.black, Color.red, Color.green, Color.blue, Color.yellow };
+    // Six slot colours; only their count is read.
+    public List<Color> colors = Enumerable.Repeat(Color.white, 6).ToList();
     public int saves;
     private List<int> cosmeticUnlocks = new();
     private List<int> cosmeticEquipped = new();

@@ -4,9 +4,9 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum InputKey { Jump, Crouch, Grab, Interact, Chat, ToggleMap, OptionsMenu, Back }
+public enum InputKey { Jump, Crouch, ToggleMap, OptionsMenu, Back }
 
-// Returns what the host set for this frame. The host's Press/Scroll/Move/Look apply to the next frame that runs.
+// Returns what the host set for this frame. The host's Press/Scroll apply to the next frame that runs; movement and look stay zero.
 [DefaultExecutionOrder(-1000)]
 public class InputManager : MonoBehaviour
 {
@@ -15,21 +15,17 @@ public class InputManager : MonoBehaviour
     public bool textInputActive;
     private HashSet<InputKey> pendingKeys = new(), keys = new(), lastKeys = new();
     private float pendingScroll, scroll;
-    private Vector2 pendingMove, move, pendingLook, look;
 
     private void Awake() => instance = this;
 
     public void Press(InputKey key) => pendingKeys.Add(key);
     public void Scroll(float notches) => pendingScroll = notches;
-    public void Move(Vector2 movement) => pendingMove = movement;
-    public void Look(Vector2 delta) => pendingLook = delta;
 
     private void Update()
     {
         (lastKeys, keys, pendingKeys) = (keys, pendingKeys, lastKeys);
         pendingKeys.Clear();
-        (scroll, move, look) = (pendingScroll, pendingMove, pendingLook);
-        (pendingScroll, pendingMove, pendingLook) = (0f, Vector2.zero, Vector2.zero);
+        (scroll, pendingScroll) = (pendingScroll, 0f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -40,71 +36,49 @@ public class InputManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool KeyUp(InputKey key) => lastKeys.Contains(key) && !keys.Contains(key);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetMovementX() => move.x;
+    public float GetMovementX() => 0f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetMovementY() => move.y;
+    public float GetMovementY() => 0f;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetScrollY() => scroll;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Vector2 GetMovement() => move;
+    public Vector2 GetMovement() => Vector2.zero;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector2 LookInputGet(out InputDevice device)
     {
-        device = look != Vector2.zero ? Keyboard.current : null;
-        return look;
+        device = null;
+        return Vector2.zero;
     }
 }
 
-// Keeps the cursor locked and hidden during play, unless unlocked for a while.
+// Keeps the cursor locked and hidden during play. Unlock and PositionSet are only patched, never called, so they keep nothing.
 public class CursorManager : MonoBehaviour
 {
-    public static CursorManager instance;
-    public Vector2 position;
-    private float unlockTimer;
-
-    private void Awake() => instance = this;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        if (unlockTimer > 0f) { unlockTimer -= Time.deltaTime; return; }
         if (!SemiFunc.RunIsLevel()) return;
         Cursor.lockState = CursorLockMode.Locked;
         Cursor.visible = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Unlock(float _time)
-    {
-        unlockTimer = _time;
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
-    }
+    public void Unlock(float _time) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PositionSet(Vector2 _position) => position = _position;
+    public void PositionSet(Vector2 _position) { }
 }
 
-// The game's own menu pointer: shown for the frames Show is called, unless hidden by OverrideHide.
+// The game's own menu pointer; nothing reads whether it shows, so Show and OverrideHide keep nothing.
 public class MenuCursor : MonoBehaviour
 {
     public static MenuCursor instance;
-    public bool visible;
-    private bool shown;
-    private float hideTimer;
 
     private void Awake() => instance = this;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Show() => shown = true;
+    public void Show() { }
 
-    public void OverrideHide(float _time) => hideTimer = _time;
-
-    private void LateUpdate()
-    {
-        hideTimer -= Time.deltaTime;
-        visible = shown && hideTimer <= 0f;
-        shown = false;
-    }
+    public void OverrideHide(float _time) { }
 }

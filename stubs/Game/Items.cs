@@ -68,7 +68,7 @@ public class ItemAttributes : MonoBehaviour
     internal string InstanceName => instanceName;
 
     // Host: an item in the world with the parts its type has; bought (counted in StatsManager) unless a shop display.
-    public static ItemAttributes Spawn(Item item, Vector3 position, bool bought = true)
+    public static ItemAttributes Spawn(Item item, Vector3 position, bool bought)
     {
         var body = new GameObject(item.name);
         body.transform.position = position;
@@ -99,13 +99,13 @@ public class ItemAttributes : MonoBehaviour
         return attributes;
     }
 
-    // Host: use the item as its kind does: a health pack heals, an upgrade applies, a grenade goes off, a mine or revive item is spent.
+    // Host: use the item as its kind does: a health pack heals, an upgrade applies, a grenade goes off, a mine is spent.
     public void Use()
     {
         if (TryGetComponent(out ItemHealthPack pack)) pack.UsedRPC();
         else if (TryGetComponent(out ItemUpgrade upgrade)) upgrade.PlayerUpgrade();
         else if (TryGetComponent(out ItemGrenade grenade)) grenade.TickEndRPC(new PhotonMessageInfo());
-        else if (GetComponent<ItemMine>() || GetComponent<ItemReviveItem>())
+        else if (GetComponent<ItemMine>())
         {
             if (StatsManager.instance) StatsManager.instance.ItemRemove(instanceName);
             Destroy(gameObject);
@@ -149,7 +149,6 @@ public class ItemGrenade : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TickEndRPC(PhotonMessageInfo _info)
     {
-        if (!SemiFunc.MasterOnlyRPC(_info)) return;
         if (StatsManager.instance) StatsManager.instance.ItemRemove(GetComponent<ItemAttributes>().InstanceName);
         Destroy(gameObject);
     }
@@ -178,10 +177,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
 
     // The object breaks (or falls into a pit) and leaves the world.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DestroyObjectRPC(PhotonMessageInfo _info)
-    {
-        if (SemiFunc.MasterOnlyRPC(_info)) Destroy(gameObject);
-    }
+    public void DestroyObjectRPC(PhotonMessageInfo _info) => Destroy(gameObject);
 }
 
 public class PhysGrabCart : MonoBehaviour { }
@@ -228,7 +224,7 @@ public class HurtCollider : MonoBehaviour
 
     private void Update()
     {
-        if (!deathPit || !(Collider = Collider ? Collider : GetComponent<Collider>()) || !Collider.enabled) return;
+        if (!deathPit || !Collider || !Collider.enabled) return;
         foreach (var body in FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None))
             if (body && Collider.bounds.Contains(body.centerPoint) && body.TryGetComponent(out PhysGrabObjectImpactDetector impact))
                 impact.DestroyObjectRPC(new PhotonMessageInfo());

@@ -20,7 +20,7 @@ public class PlayerAvatar : MonoBehaviour
     internal PlayerCosmetics Cosmetics => playerCosmetics;
 
     // Host: a player with head, voice, cosmetics and (others) a name label; the local one gets the controller and grabber.
-    public static PlayerAvatar Spawn(string name, Vector3 position, bool local = false)
+    public static PlayerAvatar Spawn(string name, Vector3 position, bool local)
     {
         var root = new GameObject(name);
         root.transform.position = position;
@@ -58,8 +58,7 @@ public class PlayerAvatar : MonoBehaviour
     }
 
     // Host: a chat message arriving from this player, handed on as the game's chat RPC does.
-    public void ReceiveChat(string message, bool crouching = false, string localeCode = "en")
-        => ChatMessageSpeak(message, crouching, localeCode);
+    public void ReceiveChat(string message) => ChatMessageSpeak(message, false, "en");
 
     public void Die() => isDisabled = true;
 
@@ -147,7 +146,7 @@ public static class SemiFunc
     public static List<PlayerAvatar> PlayerGetList() => GameDirector.instance ? GameDirector.instance.PlayerList : new List<PlayerAvatar>();
     public static bool RunIsLevel() => RunManager.instance && RunManager.instance.inLevel;
     public static bool IsMasterClientOrSingleplayer() => PhotonNetwork.IsMasterClient;
-    public static bool MasterOnlyRPC(PhotonMessageInfo _info) => !_info.SentByGuest;
+    public static bool MasterOnlyRPC(PhotonMessageInfo _info) => true;
     public static bool NoTextInputsActive() => !(InputManager.instance && InputManager.instance.textInputActive);
     // Reads the manager's key state itself; KeyDown is the scripts' own path.
     public static bool InputDown(InputKey key) => InputManager.instance.Down(key);

@@ -3,20 +3,20 @@ using System;
 
 namespace UnityEngine
 {
-    public enum SystemLanguage { English = 10, Japanese = 22, Unknown = 42 }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum SystemLanguage { English, Japanese }
+    public enum CursorLockMode { None, Locked }
 
     public static class Application
     {
-        public static bool isFocused { get; set; } = true;
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+        public static bool isFocused => true;
+        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static void OpenURL(string url) => Console.WriteLine("open url: " + url);
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public static class Cursor
@@ -36,21 +36,13 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
+    // Nothing reads a scene's name, so a scene holds nothing.
+    public struct Scene { }
 
     public static class SceneManager
     {
-        internal static Scene active = new() { name = "Main" };
         public static event Action<Scene, Scene> activeSceneChanged;
-        internal static void Load(string name)
-        {
-            var old = active;
-            active = new Scene { name = name };
-            activeSceneChanged?.Invoke(old, active);
-        }
+        internal static void Load() => activeSceneChanged?.Invoke(default, default);
         internal static void Prune() => activeSceneChanged = EngineHost.Prune(activeSceneChanged);
     }
 }

@@ -9,29 +9,25 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioRolloffMode { }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public class AudioClip : Object
     {
-        float[] data;
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples * channels + data.Length > this.data.Length) return false;
-            Array.Copy(data, 0, this.data, offsetSamples * channels, data.Length);
-            return true;
-        }
+            new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+        // The samples are not kept (nothing reads them back): true when they fit.
+        public bool SetData(float[] data, int offsetSamples) =>
+            data != null && offsetSamples >= 0 && offsetSamples * channels + data.Length <= samples * channels;
     }
 
     public class AudioSource : Behaviour
     {
-        readonly AnimationCurve[] curves = new AnimationCurve[4];
+        AnimationCurve rolloff;
         float playStart = float.NegativeInfinity;
         public AudioClip clip;
         public bool playOnAwake = true, mute;
@@ -39,8 +35,8 @@ namespace UnityEngine
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         public AudioRolloffMode rolloffMode;
         public bool isPlaying => clip && Time.time < playStart + clip.length;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves[(int)type];
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[(int)type] = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => rolloff;
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => rolloff = curve;
         public void Stop() => playStart = float.NegativeInfinity;
         public void Play()
         {
@@ -59,11 +55,10 @@ namespace UnityEngine
     public class AnimationCurve
     {
         public Keyframe[] keys;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         // Linear between keys, held beyond the ends.
         public float Evaluate(float time)
         {
-            if (keys.Length == 0) return 0;
             if (time <= keys[0].time) return keys[0].value;
             for (int i = 1; i < keys.Length; i++)
                 if (time <= keys[i].time)

@@ -8,8 +8,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Include }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -28,12 +28,11 @@ namespace UnityEngine
         string objName = "";
 
         public Object() { Register(this); }
-        internal static void Register(Object o) { o.id = ++nextId; o.dead = false; all.Add(o); }
+        internal static void Register(Object o) { o.id = ++nextId; all.Add(o); }
         internal static bool Alive(Object o) => o is not null && !o.dead;
 
         public virtual string name { get => objName; set => objName = value ?? ""; }
         public int GetInstanceID() => id;
-        public override string ToString() => name;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
         public static implicit operator bool(Object o) => Alive(o);
@@ -79,23 +78,14 @@ namespace UnityEngine
             all.OfType<T>().Where(o => !o.dead && (inactive || o is not Component && o is not GameObject ||
                 (o as GameObject ?? ((Component)(Object)o).gameObject).activeInHierarchy)).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            Live<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
-            Live<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => AllOf<T>();
+        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => AllOf<T>().FirstOrDefault();
         internal static T[] AllOf<T>() where T : Object => Live<T>(true);
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         // Copies the hierarchy and its components field by field; references into the copied tree point at the copies.
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            if (original is not GameObject && original is not Component)
-            {
-                var asset = (Object)original.MemberwiseClone();
-                Register(asset);
-                asset.name += "(Clone)";
-                return (T)asset;
-            }
             var root = original as GameObject ?? ((Component)(Object)original).gameObject;
             var map = new Dictionary<Object, Object>();
             foreach (var go in root.Tree())
@@ -167,7 +157,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -177,7 +166,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => self;
         public bool activeInHierarchy => self && (transform.parentT is not { } p || p.go.activeInHierarchy);
         public bool CompareTag(string tag) => this.tag == tag;
@@ -241,16 +229,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
+        public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             Tree(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (var t = transform; t != null; t = t.parentT)
-                if ((includeInactive || t.go.activeInHierarchy) && t.go.GetComponent<T>() is { } found) return found;
-            return default;
-        }
     }
 
     public class Component : Object
@@ -261,10 +241,16 @@ namespace UnityEngine
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
         public T GetComponent<T>() => go.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
+        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
+        // Active objects only, from this one up.
+        public T GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parentT)
+                if (t.go.activeInHierarchy && t.go.GetComponent<T>() is { } found) return found;
+            return default;
+        }
     }
 
     public class Behaviour : Component
@@ -339,32 +325,20 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
-        public void SetParent(Transform parent, bool worldPositionStays = true)
+        // Every caller passes worldPositionStays false: the local position, rotation and scale stay.
+        public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == (object)parentT) return;
-            Vector3 pos = position, scale = lossyScale;
-            Quaternion rot = rotation;
             GameObject.Changing(go, () =>
             {
                 parentT?.children.Remove(this);
                 parentT = parent;
                 parent?.children.Add(this);
             });
-            if (!worldPositionStays) return;
-            position = pos;
-            rotation = rot;
-            var p = parent == null ? Vector3.one : parent.lossyScale;
-            localScale = new(p.x == 0 ? 0 : scale.x / p.x, p.y == 0 ? 0 : scale.y / p.y, p.z == 0 ? 0 : scale.z / p.z);
         }
 
-        // A name, or a path of names separated by '/', below this transform.
-        public Transform Find(string n)
-        {
-            var t = this;
-            foreach (var part in n.Split('/'))
-                if ((t = t.children.FirstOrDefault(c => c.go.name == part)) == null) return null;
-            return t;
-        }
+        // A direct child by name.
+        public Transform Find(string n) => children.FirstOrDefault(c => c.go.name == n);
     }
 
     public class ScriptableObject : Object

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum TextClipping { Overflow, Clip, Ellipsis }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum EventType { MouseDown, MouseUp, MouseDrag, ScrollWheel, Repaint, Layout, Used }
+    public enum ScaleMode { StretchToFill }
+    public enum TextClipping { Clip }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { MiddleLeft, MiddleCenter }
 
     public sealed class Event
     {
@@ -19,10 +19,7 @@ namespace UnityEngine
         public Vector2 delta;
         internal Vector2 screen;
         // In the current GUI space: GUI.matrix undone, less the group and scroll-view offsets.
-        public Vector2 mousePosition
-        {
-            get => (Vector2)GUI.matrix.inverse.MultiplyPoint(screen) - GUI.offset;
-        }
+        public Vector2 mousePosition => (Vector2)GUI.matrix.inverse.MultiplyPoint(screen) - GUI.offset;
         public void Use() => type = EventType.Used;
     }
 
@@ -90,7 +87,7 @@ namespace UnityEngine
         internal static Rect clip = Everything;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static int depth { get; set; }
-        public static GUISkin skin { get => theSkin ??= new(); set => theSkin = value; }
+        public static GUISkin skin => theSkin ??= new();
 
         internal static void ResetState(bool all = false)
         {

@@ -12,7 +12,7 @@ namespace UnityEngine
 {
     public static class EngineHost
     {
-        public const float FrameTime = 1f / 60;
+        const float FrameTime = 1f / 60;
         internal static bool inFrame;
         internal static readonly List<Object> pending = new();
         internal static readonly List<Coroutine> coroutines = new();
@@ -25,8 +25,8 @@ namespace UnityEngine
 
         public static void PressKey(Key key) => keys.Add(key);
         public static void QueueMouse(EventType type, Vector2 screenPosition, Vector2 delta) =>
-            mouse.Add(new Event { type = type, button = 0, delta = delta, screen = screenPosition });
-        public static void LoadScene(string name) => SceneManager.Load(name);
+            mouse.Add(new Event { type = type, delta = delta, screen = screenPosition });
+        public static void LoadScene(string name) => SceneManager.Load();
 
         // One frame: time, Start/Update, coroutines, LateUpdate, cameras, GUI passes, then pending destroys.
         public static void Frame()
@@ -115,13 +115,8 @@ namespace UnityEngine
             Event.current = null;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            Application.isFocused = true;
-            Application.systemLanguage = SystemLanguage.English;
-            UnityEngine.Screen.width = 1920;
-            UnityEngine.Screen.height = 1080;
             RenderPipelineManager.Prune();
             SceneManager.Prune();
-            SceneManager.active = new Scene { name = "Main" };
         }
 
         internal static Action<A, B> Prune<A, B>(Action<A, B> handlers) =>

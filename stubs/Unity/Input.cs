@@ -17,11 +17,6 @@ namespace UnityEngine.InputSystem
 
     public class InputDevice { }
 
-    public class Mouse : InputDevice
-    {
-        public static Mouse current { get; } = new();
-    }
-
     public class KeyControl
     {
         public Key keyCode { get; }
@@ -32,9 +27,8 @@ namespace UnityEngine.InputSystem
     public class Keyboard : InputDevice
     {
         internal static readonly HashSet<Key> pressed = new();
-        static readonly Keyboard instance = new();
         readonly Dictionary<Key, KeyControl> keys = Enum.GetValues<Key>().Where(k => k != Key.None).ToDictionary(k => k, k => new KeyControl(k));
-        public static Keyboard current => instance;
+        public static Keyboard current { get; } = new();
         public KeyControl this[Key key] => keys[key];
         public IReadOnlyList<KeyControl> allKeys => keys.Values.ToArray();
         public KeyControl f4Key => keys[Key.F4];

@@ -12,20 +12,11 @@ namespace UnityEngine
         public static Vector2 zero => new(0, 0);
         public static Vector2 down => new(0, -1);
         public float sqrMagnitude => x * x + y * y;
-        public float magnitude => MathF.Sqrt(sqrMagnitude);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
-        public override bool Equals(object other) => other is Vector2 v && x == v.x && y == v.y;
-        public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -50,10 +41,7 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
@@ -62,9 +50,6 @@ namespace UnityEngine
             float n = Dot(planeNormal, planeNormal);
             return n < 1e-12f ? vector : vector - planeNormal * (Dot(vector, planeNormal) / n);
         }
-        public override bool Equals(object other) => other is Vector3 v && x == v.x && y == v.y && z == v.z;
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public struct Quaternion
@@ -93,7 +78,6 @@ namespace UnityEngine
             var t = Vector3.Cross(u, v) * 2;
             return v + t * q.w + Vector3.Cross(u, t);
         }
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F3}, {1:F3}, {2:F3}, {3:F3})", x, y, z, w);
     }
 
     // Held as a System.Numerics matrix, which works on row vectors: Unity's M·v is v·n here.
@@ -117,7 +101,6 @@ namespace UnityEngine
         public static float Min(params float[] values) { float m = values[0]; foreach (var v in values) m = v < m ? v : m; return m; }
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Max(params float[] values) { float m = values[0]; foreach (var v in values) m = v > m ? v : m; return m; }
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -146,27 +129,18 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1);
         public static Color black => new(0, 0, 0);
         public static Color clear => new(0, 0, 0, 0);
-        public static Color red => new(1, 0, 0);
-        public static Color green => new(0, 1, 0);
-        public static Color blue => new(0, 0, 1);
-        public static Color yellow => new(1, 0.92f, 0.016f);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
             return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         }
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        public override bool Equals(object other) => other is Color c && this == c;
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
+    // Nothing reads a texture's pixels back, so a pixel keeps no value.
     public struct Color32
     {
-        public byte r, g, b, a;
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        public Color32(byte r, byte g, byte b, byte a) { }
     }
 
     public struct Rect
@@ -181,7 +155,6 @@ namespace UnityEngine
         public float yMax => y + height;
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
     public class RectOffset
@@ -197,24 +170,22 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size / 2; }
-        public Vector3 size { get => extents * 2; set => extents = value / 2; }
+        public Vector3 size => extents * 2;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-        public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) / 2; center = min + extents; }
-        public void Encapsulate(Vector3 point)
+        public void Encapsulate(Bounds bounds)
         {
-            Vector3 lo = min, hi = max;
-            for (int i = 0; i < 3; i++) { lo[i] = Math.Min(lo[i], point[i]); hi[i] = Math.Max(hi[i], point[i]); }
-            SetMinMax(lo, hi);
+            Vector3 lo = min, hi = max, bl = bounds.min, bh = bounds.max;
+            for (int i = 0; i < 3; i++) { lo[i] = Math.Min(lo[i], bl[i]); hi[i] = Math.Max(hi[i], bh[i]); }
+            extents = (hi - lo) / 2;
+            center = lo + extents;
         }
-        public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
         public Vector3 ClosestPoint(Vector3 point)
         {
             Vector3 lo = min, hi = max;
             for (int i = 0; i < 3; i++) point[i] = Mathf.Clamp(point[i], lo[i], hi[i]);
             return point;
         }
-        public bool Contains(Vector3 point) => ClosestPoint(point) == point;
-        public override string ToString() => $"Center: {center}, Extents: {extents}";
+        public bool Contains(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude < 1e-10f;
     }
 }

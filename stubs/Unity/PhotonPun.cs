@@ -1,11 +1,8 @@
 // Stand-in for Photon PUN (the game's networking): the info an RPC arrives with, and whether we are the master.
 namespace Photon.Pun
 {
-    public struct PhotonMessageInfo
-    {
-        // False (the default) when the master client sent it, as in singleplayer.
-        public bool SentByGuest;
-    }
+    // Every RPC here comes from the master client, as in singleplayer, so the info holds nothing.
+    public struct PhotonMessageInfo { }
 
     public static class PhotonNetwork
     {

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct LayerMask
     {
@@ -14,20 +14,20 @@ namespace UnityEngine
         {
             ["Default"] = 0, ["PhysGrabObject"] = 16, ["PhysGrabObjectCart"] = 17, ["PhysGrabObjectHinge"] = 18, ["StaticGrabObject"] = 19
         };
-        public static int NameToLayer(string layerName) => layers.TryGetValue(layerName, out var layer) ? layer : -1;
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
+        public static int GetMask(params string[] layerNames) => layerNames.Aggregate(0, (m, n) => m | 1 << layers[n]);
     }
 
-    public class Collider : Component
+    public abstract class Collider : Component
     {
         public bool enabled = true, isTrigger;
-        protected virtual Bounds Local => new(Vector3.zero, Vector3.one);
+        protected abstract Vector3 Size { get; }
+        // A box of Size around the transform, scaled with it.
         public Bounds bounds
         {
             get
             {
-                var s = Vector3.Scale(Local.size, transform.lossyScale);
-                return new(transform.TransformPoint(Local.center), new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)));
+                var s = Vector3.Scale(Size, transform.lossyScale);
+                return new(transform.position, new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)));
             }
         }
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
@@ -35,16 +35,16 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center, size = Vector3.one;
-        protected override Bounds Local => new(center, size);
+        public Vector3 size = Vector3.one;
+        protected override Vector3 Size => size;
     }
 
     public static class Physics
     {
-        // True when the segment crosses the bounds of an enabled collider on an active object on a layer in the mask.
+        // True when the segment crosses the bounds of an enabled, non-trigger collider on an active object on a layer in the mask.
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Any(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 &&
-                !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) && Crosses(start, end, c.bounds));
+            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Any(c => c.enabled && !c.isTrigger && (layerMask & 1 << c.gameObject.layer) != 0 &&
+                Crosses(start, end, c.bounds));
 
         static bool Crosses(Vector3 a, Vector3 b, Bounds box)
         {
@@ -66,7 +66,7 @@ namespace UnityEngine
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
     public struct NavMeshHit
     {

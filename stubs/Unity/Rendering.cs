@@ -3,15 +3,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum CameraClearFlags { Skybox, SolidColor }
+    public enum FilterMode { Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum TextureFormat { RGBA32 }
+    public enum SpriteMeshType { FullRect }
 
     public class Camera : Behaviour
     {
@@ -65,9 +64,7 @@ namespace UnityEngine
                 var text = GetComponent<TextMesh>();
                 if (text == null) return new Bounds(Vector3.zero, Vector3.one);
                 float h = 0.1f * text.characterSize * (text.fontSize > 0 ? text.fontSize : 13), w = 0.5f * h * (text.text ?? "").Length;
-                string a = text.anchor.ToString();
-                float x = a.EndsWith("Left") ? w / 2 : a.EndsWith("Right") ? -w / 2 : 0, y = a.StartsWith("Upper") ? -h / 2 : a.StartsWith("Lower") ? h / 2 : 0;
-                return new Bounds(new Vector3(x, y), new Vector3(w, w > 0 ? h : 0, 0));
+                return new Bounds(new Vector3(text.anchor == TextAnchor.MiddleLeft ? w / 2 : 0, 0), new Vector3(w, w > 0 ? h : 0, 0));
             }
         }
         public Bounds bounds
@@ -115,51 +112,43 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, Texture> textures = new();
-        public Shader shader;
-        public Material(Shader shader) { this.shader = shader; }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool HasProperty(string name) => name == "_MainTex" || name == "_Color" || textures.ContainsKey(name);
-        public Texture GetTexture(string name) => textures.GetValueOrDefault(name);
-        public void SetTexture(string name, Texture value) => textures[name] = value;
-        public string[] GetTexturePropertyNames() => textures.Keys.Append("_MainTex").Distinct().ToArray();
+        // Its one texture property is _MainTex.
+        public Material(Shader shader) { }
+        public Texture mainTexture { get; set; }
+        public bool HasProperty(string name) => name == "_MainTex";
+        public Texture GetTexture(string name) => name == "_MainTex" ? mainTexture : null;
+        public string[] GetTexturePropertyNames() => new[] { "_MainTex" };
     }
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-        public FilterMode filterMode = FilterMode.Bilinear;
+        public int width { get; set; }
+        public int height { get; set; }
+        public FilterMode filterMode;
         public TextureWrapMode wrapMode;
     }
 
     public class Texture2D : Texture
     {
         static Texture2D white;
-        Color32[] pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            pixels = new Color32[width * height];
-        }
-        public static Texture2D whiteTexture => white ? white : white = new Texture2D(4, 4) { name = "UnityWhite" };
-        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        // Pixels are not kept: nothing reads them back.
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
+        public static Texture2D whiteTexture => white ? white : white = new Texture2D(4, 4, TextureFormat.RGBA32, true) { name = "UnityWhite" };
+        public void SetPixels32(Color32[] colors) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public struct RenderTextureDescriptor
     {
-        public int width, height, msaaSamples;
+        public int msaaSamples;
     }
 
     public class RenderTexture : Texture
     {
         bool created;
-        public int depth, antiAliasing = 1;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-        public RenderTextureDescriptor descriptor => new() { width = width, height = height, msaaSamples = antiAliasing };
+        public int antiAliasing = 1;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTextureDescriptor descriptor => new() { msaaSamples = antiAliasing };
         public bool Create() => created = true;
         public bool IsCreated() => created;
         public void Release() => created = false;
@@ -169,7 +158,7 @@ namespace UnityEngine
     {
         Material fontMaterial;
         public Material material => fontMaterial ??= new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new() { name = fontnames?.FirstOrDefault() ?? "" };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new() { name = fontnames[0] };
     }
 
     public static class SystemInfo

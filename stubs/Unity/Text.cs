@@ -3,13 +3,11 @@ namespace UnityEngine.Localization
 {
     public class Locale { }
 
-    // Holds its text as a plain value.
+    // Nothing creates one: the game's fields of this type stay null, and the plugin falls back to plain names.
     public class LocalizedString
     {
-        readonly string value;
-        public LocalizedString(string value) { this.value = value; }
-        public string GetLocalizedString(Locale locale = null) => value;
-        public static implicit operator bool(LocalizedString s) => s is not null && !string.IsNullOrEmpty(s.value);
+        public string GetLocalizedString(Locale locale = null) => "";
+        public static implicit operator bool(LocalizedString s) => s is not null;
     }
 }
 
