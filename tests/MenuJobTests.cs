@@ -11,12 +11,8 @@ public sealed class MenuJobTests : Play
 {
     // Runs the commands; what the last printed, a line an entry, screen texts without places: "cursor visible|Utility|..".
     string Screen(params string[] commands)
-    {
-        var last = "";
-        foreach (var command in commands) last = Host.Run(command);
-        return string.Join("|", last.Split('\n', System.StringSplitOptions.RemoveEmptyEntries)
+        => string.Join("|", Run(commands).Split('\n', System.StringSplitOptions.RemoveEmptyEntries)
             .Select(line => Regex.Replace(line, "^\"(.*)\" -?\\d+,-?\\d+ \\d+x\\d+$", "$1")));
-    }
 
     [Fact]
     public void Start()

@@ -31,13 +31,7 @@ namespace RepoClientTools.Game
         [HarmonyPatch(typeof(EnemyHealth), "OnSpawn")]
         private static class Spawn
         {
-            private static void Postfix(EnemyHealth __instance)
-            {
-                // Entries of destroyed enemies are dropped here too, so the table stays small.
-                damage.Remove(__instance);
-                foreach (EnemyHealth key in new List<EnemyHealth>(damage.Keys))
-                    if (!key) damage.Remove(key);
-            }
+            private static void Postfix(EnemyHealth __instance) => damage.Remove(__instance);
         }
     }
 }
