@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -109,6 +111,40 @@ public sealed class MapJobTests : Play
         // Switched off, the map goes back off.
         Switch(Hud);
         Assert.DoesNotContain("Map Camera", Run("frames 2", "drawn"));
+    }
+
+    // The player's arrow is painted in white fills, which the screen leaves out: each is kept with where its
+    // top centre lands on screen.
+    private static readonly List<(Rect Area, Vector3 Top)> whiteFills = new();
+
+    private static void KeepWhiteFill(Rect position, Texture image, Color color)
+    {
+        if (Event.current.type != EventType.Repaint || image != Texture2D.whiteTexture || color.r + color.g + color.b < 3) return;
+        Vector2 offset = Traverse.Create(typeof(GUI)).Field<Vector2>("offset").Value;
+        whiteFills.Add((position, GUI.matrix.MultiplyPoint(new Vector2(position.center.x, position.y) + offset)));
+    }
+
+    [Fact]
+    public void ArrowFinsMeetItsTipFacingUpRightAndDownInTheFullMapAndTheHud()
+    {
+        var harmony = new Harmony("tests.white-fills");
+        harmony.Patch(AccessTools.Method(typeof(GUI), nameof(GUI.DrawTexture)), new HarmonyMethod(typeof(MapJobTests), nameof(KeepWhiteFill)));
+        try
+        {
+            foreach (var show in new System.Action[] { () => Run("key M"), () => { Run("key M"); Switch(Hud); } })
+            {
+                show();
+                foreach (var look in new[] { "look 0 5", "look 5 0", "look 0 -5" })
+                {
+                    whiteFills.Clear();
+                    Run(look, "frames 1");
+                    // The shaft, then the two fins of its head, whose tops sit on the shaft's top.
+                    var shaft = whiteFills[^3];
+                    Assert.All(whiteFills.TakeLast(2), fin => Assert.True((fin.Top - shaft.Top).magnitude < shaft.Area.width, $"{look}: fin {fin.Top.x},{fin.Top.y}, tip {shaft.Top.x},{shaft.Top.y}"));
+                }
+            }
+        }
+        finally { harmony.UnpatchSelf(); }
     }
 
     [Fact]

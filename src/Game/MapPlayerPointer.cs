@@ -43,14 +43,16 @@ namespace RepoClientTools.Game
                 Paint(new Rect(local2.x - size * 0.36f, local2.y - size * 0.36f, size * 0.72f, size * 0.72f), frost, size);
                 Paint(new Rect(local2.x - size * 0.055f, local2.y - size * 0.88f, size * 0.11f, size * 0.88f), Color.white, 1f);
                 Vector2 dock = local2 + Vector2.down * (size * 0.83f);
-                Matrix4x4 matrix = GUI.matrix;
                 Rect fin = new Rect(dock.x - size * 0.06f, dock.y, size * 0.12f, size * 0.34f);
+                // RotateAroundPivot applies its turn after the current matrix, so each fin starts
+                // from the saved matrix, turns about the unturned tip, then turns with the arrow.
+                GUI.matrix = saved;
                 GUIUtility.RotateAroundPivot(45f, dock);
+                GUIUtility.RotateAroundPivot(angle, local2);
                 Paint(fin, Color.white, 1f);
-                // The matrix is reset so the second fin turns -45° from the arrow, not from the
-                // first fin.
-                GUI.matrix = matrix;
+                GUI.matrix = saved;
                 GUIUtility.RotateAroundPivot(-45f, dock);
+                GUIUtility.RotateAroundPivot(angle, local2);
                 Paint(fin, Color.white, 1f);
             }
             finally { GUI.matrix = saved; GUI.EndGroup(); }
