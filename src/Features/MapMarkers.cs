@@ -185,7 +185,7 @@ internal abstract class MapMarkers : Feature
 		SpriteRenderer dot = marker.AddComponent<SpriteRenderer>();
 		dot.sprite = GetSprite();
 		dot.sortingLayerID = template.sortingLayerID;
-		// Dot sorts at template + 3, caption one above the dot, backdrop one below the caption.
+		// Dot sorts at template + 3, caption four above the dot, backdrop one below the caption.
 		dot.sortingOrder = template.sortingOrder + 3;
 		MapOverlayFloor floor = marker.AddComponent<MapOverlayFloor>();
 		floor.Sprite = dot;
