@@ -32,27 +32,27 @@ namespace RepoClientTools.Game
             GUI.BeginGroup(area);
             // BeginGroup moves the origin to the area's corner, so the pivot is made relative to
             // it.
-            Vector2 local2 = pivot - area.position;
+            Vector2 localPivot = pivot - area.position;
             Matrix4x4 saved = GUI.matrix;
             try
             {
-                GUIUtility.RotateAroundPivot(angle, local2);
-                Paint(new Rect(local2.x - size * 0.5f, local2.y - size * 0.5f, size, size), Color.black, size);
-                Paint(new Rect(local2.x - size * 0.13f, local2.y - size * 0.95f, size * 0.26f, size), Color.black, 2f);
+                GUIUtility.RotateAroundPivot(angle, localPivot);
+                Paint(new Rect(localPivot.x - size * 0.5f, localPivot.y - size * 0.5f, size, size), Color.black, size);
+                Paint(new Rect(localPivot.x - size * 0.13f, localPivot.y - size * 0.95f, size * 0.26f, size), Color.black, 2f);
                 Color frost = new Color(0.20f, 0.95f, 1f);
-                Paint(new Rect(local2.x - size * 0.36f, local2.y - size * 0.36f, size * 0.72f, size * 0.72f), frost, size);
-                Paint(new Rect(local2.x - size * 0.055f, local2.y - size * 0.88f, size * 0.11f, size * 0.88f), Color.white, 1f);
-                Vector2 dock = local2 + Vector2.down * (size * 0.83f);
+                Paint(new Rect(localPivot.x - size * 0.36f, localPivot.y - size * 0.36f, size * 0.72f, size * 0.72f), frost, size);
+                Paint(new Rect(localPivot.x - size * 0.055f, localPivot.y - size * 0.88f, size * 0.11f, size * 0.88f), Color.white, 1f);
+                Vector2 dock = localPivot + Vector2.down * (size * 0.83f);
                 Rect fin = new Rect(dock.x - size * 0.06f, dock.y, size * 0.12f, size * 0.34f);
                 // RotateAroundPivot applies its turn after the current matrix, so each fin starts
                 // from the saved matrix, turns about the unturned tip, then turns with the arrow.
                 GUI.matrix = saved;
                 GUIUtility.RotateAroundPivot(45f, dock);
-                GUIUtility.RotateAroundPivot(angle, local2);
+                GUIUtility.RotateAroundPivot(angle, localPivot);
                 Paint(fin, Color.white, 1f);
                 GUI.matrix = saved;
                 GUIUtility.RotateAroundPivot(-45f, dock);
-                GUIUtility.RotateAroundPivot(angle, local2);
+                GUIUtility.RotateAroundPivot(angle, localPivot);
                 Paint(fin, Color.white, 1f);
             }
             finally { GUI.matrix = saved; GUI.EndGroup(); }
