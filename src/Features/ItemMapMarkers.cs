@@ -29,16 +29,16 @@ internal sealed class ItemMapMarkers : MapMarkers
     protected override bool Diamond => true;
     protected override bool EmphasizeCaptions => true;
     /// <summary>
-    /// Anything that is not a PhysGrabCart is cast to ItemAttributes. This relies on Targets
-    /// yielding only these two types.
+    /// Targets yields only carts and item entities. Items are tinted by type: orbs purple, carts
+    /// blue, the rest white.
     /// </summary>
     protected override Color TintFor(Component target) => target switch
     {
         PhysGrabCart => CartColor,
-        _ when ((ItemAttributes)target) is ItemAttributes item &&
+        _ when target is ItemAttributes item &&
             (item.item.itemType == SemiFunc.itemType.orb ||
              item.TryGetComponent<ItemOrb>(out _)) => OrbColor,
-        _ when ((ItemAttributes)target) is ItemAttributes standard &&
+        _ when target is ItemAttributes standard &&
             (standard.item.itemType == SemiFunc.itemType.cart ||
              standard.item.itemType == SemiFunc.itemType.pocket_cart) => CartColor,
         _ => Color.white
