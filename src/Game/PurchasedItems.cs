@@ -23,7 +23,7 @@ static class PurchasedItems
         {
             // PlayerUpgrade can return without finishing. Only a set upgradeDone flag counts as a
             // use.
-            if (upgradeDone(__instance)) Record(__instance.GetComponent<ItemAttributes>(), "used");
+            if (UpgradeDone(__instance)) Record(__instance.GetComponent<ItemAttributes>(), "used");
         }
     }
 
@@ -32,7 +32,7 @@ static class PurchasedItems
     {
         static void Postfix(ItemHealthPack __instance)
         {
-            if (used(__instance)) Record(__instance.GetComponent<ItemAttributes>(), "used");
+            if (Used(__instance)) Record(__instance.GetComponent<ItemAttributes>(), "used");
         }
     }
 
@@ -80,7 +80,7 @@ static class PurchasedItems
         static void Prefix(PhysGrabObjectImpactDetector __instance, Photon.Pun.PhotonMessageInfo _info)
         {
             if (!SemiFunc.MasterOnlyRPC(_info)) return;
-            var grab = grabObject(__instance);
+            var grab = GrabObject(__instance);
             var item = grab ? grab.GetComponent<ItemAttributes>() : null;
             if (Tracked(item) && InsidePit(grab.centerPoint, FindPits()))
                 Record(item, "pit");
@@ -127,7 +127,7 @@ static class PurchasedItems
         if (history.Exists(entry => entry.SourceId == item.GetInstanceID() && entry.Status == "used")) return true;
         var health = item.GetComponent<ItemHealthPack>();
         var upgrade = item.GetComponent<ItemUpgrade>();
-        return health && used(health) || upgrade && upgradeDone(upgrade);
+        return health && Used(health) || upgrade && UpgradeDone(upgrade);
     }
 
     public static bool InInventory(ItemAttributes item)
@@ -263,7 +263,7 @@ static class PurchasedItems
     {
         if (!item) return key;
         string localized = item.itemNameLocalized
-            ? item.itemNameLocalized.GetLocalizedString((UnityEngine.Localization.Locale)null) : null;
+            ? item.itemNameLocalized.GetLocalizedString() : null;
         return string.IsNullOrWhiteSpace(localized) ? item.itemName : localized;
     }
 
@@ -328,10 +328,10 @@ static class PurchasedItems
     /// </summary>
     private static readonly AccessTools.FieldRef<ItemAttributes, string> InstanceName = AccessTools.FieldRefAccess<ItemAttributes, string>("instanceName");
     private static readonly AccessTools.FieldRef<ItemAttributes, bool> ShopItem = AccessTools.FieldRefAccess<ItemAttributes, bool>("shopItem");
-    private static readonly AccessTools.FieldRef<ItemHealthPack, bool> used = AccessTools.FieldRefAccess<ItemHealthPack, bool>("used");
-    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabObject> grabObject = AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, PhysGrabObject>("physGrabObject");
+    private static readonly AccessTools.FieldRef<ItemHealthPack, bool> Used = AccessTools.FieldRefAccess<ItemHealthPack, bool>("used");
+    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabObject> GrabObject = AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, PhysGrabObject>("physGrabObject");
     private static readonly AccessTools.FieldRef<HurtCollider, UnityEngine.Collider> HurtShape = AccessTools.FieldRefAccess<HurtCollider, UnityEngine.Collider>("Collider");
-    private static readonly AccessTools.FieldRef<ItemUpgrade, bool> upgradeDone = AccessTools.FieldRefAccess<ItemUpgrade, bool>("upgradeDone");
+    private static readonly AccessTools.FieldRef<ItemUpgrade, bool> UpgradeDone = AccessTools.FieldRefAccess<ItemUpgrade, bool>("upgradeDone");
     private static readonly List<Row> history = new(), rows = new();
     private static readonly HashSet<int> recorded = new();
     private static readonly Dictionary<string, int> counts = new();

@@ -1,12 +1,10 @@
 // Stand-in for the Unity engine: Localization strings, uGUI graphics and TextMesh Pro text.
 namespace UnityEngine.Localization
 {
-    public class Locale { }
-
     // Nothing creates one: the game's fields of this type stay null, and the plugin falls back to plain names.
     public class LocalizedString
     {
-        public string GetLocalizedString(Locale locale = null) => "";
+        public string GetLocalizedString() => "";
         public static implicit operator bool(LocalizedString s) => s is not null;
     }
 }
