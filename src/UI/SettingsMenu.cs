@@ -292,7 +292,7 @@ internal sealed class SettingsMenu
         // Purchases are grouped by key. Within each item, entries with the same owner, status,
         // detail and battery state merge, and their quantities add up.
         var counts = PurchasedItems.Read(Japanese).Where(item => PurchasedItems.CategoryOf(item.Key) == itemCategory).GroupBy(item => item.Key)
-            .Select(group => (name: group.First().Name, count: group.Sum(item => item.Quantity), states: group.GroupBy(item => (owner: item.Owner, status: item.Status, detail: item.Detail, bars: item.BatteryBars, filled: item.BatteryFilled)).Select(state => (state.Key, state.Sum(item => item.Quantity))).ToArray())).ToArray();
+            .Select(group => (name: group.First().Name, count: group.Sum(item => item.Quantity), states: group.GroupBy(item => (owner: item.Owner, status: item.Status, detail: item.Detail, bars: item.BatteryBars, filled: item.BatteryFilled)).Select(state => (state.Key, count: state.Sum(item => item.Quantity))).ToArray())).ToArray();
         Rect viewport = new(211, 168, width - 235, height - 188);
         // Returning before BeginScrollView keeps Begin and End paired.
         if (counts.Length == 0) { Text(viewport, Japanese ? "購入済みアイテムなし" : "No purchased items", detail, Muted); return; }
@@ -313,7 +313,7 @@ internal sealed class SettingsMenu
                 string value = string.IsNullOrEmpty(state.Key.owner) ? state.Key.status : state.Key.status + " · " + state.Key.owner;
                 // A per-state count is shown only when an item has more than one state. The header
                 // already shows the total.
-                if (item.states.Length > 1) value = $"×{state.Item2}  {value}";
+                if (item.states.Length > 1) value = $"×{state.count}  {value}";
                 Text(new Rect(12, stateY, viewWidth - 111, 20), value, detail, Muted);
                 // Only positive bar counts reach DrawBattery, which divides by the count.
                 if (state.Key.bars > 0) DrawBattery(new Rect(viewWidth - 94, stateY + 1, 78, 17), state.Key.bars, state.Key.filled);
@@ -395,7 +395,7 @@ internal sealed class SettingsMenu
 
     private void DrawSettings(float width, float height)
     {
-        string version = Japanese ? "バージョン 0.0.1" : "Version 0.0.1";
+        string version = Japanese ? $"バージョン {Plugin.Version}" : $"Version {Plugin.Version}";
         Text(new Rect(211, height - 43, width - 235, 23), version, detail, Muted);
         Rect card = new(211, 133, width - 236, 64);
         Fill(card, Surface, 9); Text(new Rect(card.x + 14, card.y, 170, card.height), Japanese ? "表示言語" : "Menu language", label, Ink);
